@@ -28,6 +28,7 @@ namespace UnityEngine
         {
             if (obj == null) return;
             if (obj is Component c && !(c is Transform)) { c.gameObject.components.Remove(c); c.Kill(); return; }
+            if (!(obj is GameObject) && !(obj is Component)) { obj.destroyed = true; return; }
             GameObject go = obj as GameObject ?? ((Component)obj).gameObject;
             foreach (Transform child in go.transform.children.ToArray()) Destroy(child.gameObject);
             go.transform.SetParent(null, false);

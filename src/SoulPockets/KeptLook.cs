@@ -344,14 +344,15 @@ namespace LorbeRa.SoulPockets
             var gv = host.GetComponent<GridSlotVisual>();
             Transform border = gv != null && gBorder(gv) != null ? gBorder(gv).transform : null;
             Transform bg = gv != null && gBg(gv) != null ? gBg(gv).transform : null;
-            // Sibling order sets draw order, so the overlay goes right after the background when
-            // that comes after the border, ahead of anything drawn later such as the item icon.
+            // Sibling order sets draw order, so the overlay goes right after the border, or after the
+            // background when that comes after the border, ahead of anything drawn later such as the
+            // item icon.
             // Border at 1 and background at 2 give 3; if the overlay was at 0, moving it shifts
             // those down, so 2 is used.
             if (border != null && border.parent == host.transform)
             {
-                int after = border.GetSiblingIndex();
-                if (bg != null && bg.parent == host.transform && bg.GetSiblingIndex() > after) after = bg.GetSiblingIndex() + 1;
+                int after = border.GetSiblingIndex() + 1;
+                if (bg != null && bg.parent == host.transform && bg.GetSiblingIndex() >= after) after = bg.GetSiblingIndex() + 1;
                 if (ov.GetSiblingIndex() < after) after--; // step past its own slot once out of the way
                 ov.SetSiblingIndex(Mathf.Max(0, after));
             }
@@ -418,12 +419,14 @@ namespace LorbeRa.SoulPockets
         {
             MakeSprites();
             // The block texture is redrawn at 96 pixels per cell only when the zone size changes,
-            // and that also drops every cut piece.
+            // and that also destroys the old texture and every cut piece.
             if (blockTex == null || blockTexCells != new Vector2Int(cellsW, cellsH))
             {
                 blockTexCells = new Vector2Int(cellsW, cellsH);
                 float ratio = (float)cellsH / cellsW;
+                if (blockTex != null) Destroy(blockTex);
                 blockTex = DrawMark(cellsW * 96, cellsH * 96, 0.430f, 0.080f, 0.42f, ratio);
+                foreach (Sprite old in pieces.Values) Destroy(old);
                 pieces.Clear();
             }
             var key = new Vector2Int(col, rowFromTop);
@@ -451,10 +454,10 @@ namespace LorbeRa.SoulPockets
         // A hand-drawn looking five-point star with two dots beside it, light paint over a soft shadow.
         private static Texture2D DrawMark(int w, int h, float rScale, float yShiftOfR, float alpha, float ratio = 1f)
         {
-            // Sizes scale with the width: the radius is rScale of w, and the stroke is 12% of the
-            // radius but at least 3 pixels. The centre sits 1% of w right of the middle and is
-            // shifted vertically by yShiftOfR radii.
-            float radius = w * rScale;
+            // Sizes scale with the shorter side: the radius is rScale of w, or of h when ratio (h
+            // over w) is below 1, and the stroke is 12% of the radius but at least 3 pixels. The
+            // centre sits 1% of w right of the middle and is shifted vertically by yShiftOfR radii.
+            float radius = w * rScale * Mathf.Min(1f, ratio);
             float cx = w / 2f + w * 0.01f;
             float cy = h / 2f + radius * yShiftOfR;
             float stroke = Mathf.Max(3f, radius * 0.12f);
