@@ -34,10 +34,9 @@ namespace LorbeRa.SoulPockets
                         s.Read(bytes, 0, bytes.Length);
                         // The 2x2 size is only a starting point: LoadImage resizes the texture to
                         // the decoded image.
-                        Texture2D t = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                        t.filterMode = FilterMode.Bilinear;
-                        t.wrapMode = TextureWrapMode.Clamp;
-                        tex = t;
+                        tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+                        tex.filterMode = FilterMode.Bilinear;
+                        tex.wrapMode = TextureWrapMode.Clamp;
                         if (!ImageConversion.LoadImage(tex, bytes)) { tex = null; }
                     }
                 }
