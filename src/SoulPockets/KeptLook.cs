@@ -42,7 +42,6 @@ namespace LorbeRa.SoulPockets
 
         internal static readonly Color Cyan      = new Color(0.50f, 0.90f, 0.84f);
         internal static readonly Color TealFill  = new Color(0.078f, 0.275f, 0.247f);
-        private static readonly Color Teal       = new Color(0.078f, 0.275f, 0.247f);
         private static readonly Color Light      = new Color(0.624f, 0.914f, 0.863f);
         private static readonly Color Shadow     = new Color(0.024f, 0.125f, 0.114f);
         /// <summary>
@@ -272,7 +271,6 @@ namespace LorbeRa.SoulPockets
         {
             if (o is GridSlotVisual v)
             {
-                bool enabled = v.isActiveAndEnabled;
                 // UpdateColor makes the game repaint the slot, which in turn runs the postfix; any
                 // exception it throws is swallowed.
                 SafeUpdate(v.UpdateColor);
