@@ -76,10 +76,6 @@ namespace LorbeRa.SoulPockets
                 im.preserveAspect = true;
                 t = go.transform;
             }
-            else
-            {
-                Image im = t.GetComponent<Image>();
-            }
 
             RectTransform rect = (RectTransform)t;
             rect.anchorMin = rect.anchorMax = new Vector2(0.5f, 0.5f);
@@ -128,7 +124,7 @@ namespace LorbeRa.SoulPockets
             tex.filterMode = FilterMode.Bilinear;
             tex.wrapMode = TextureWrapMode.Clamp;
             Color[] px = new Color[w * h];
-            Color bright = new Color(0.50f, 0.90f, 0.84f, 1f);    // the Soul Pocket frame colour, screen colour
+            Color bright = KeptLook.Cyan;                         // the Soul Pocket frame colour, screen colour
             Color dark = new Color(0.03f, 0.16f, 0.15f, 0.90f);   // dark teal behind it, screen colour
             for (int yy = 0; yy < h; yy++)
             {
@@ -174,7 +170,7 @@ namespace LorbeRa.SoulPockets
             if (a * a + b * b <= r * r) { return true; }
             // tip at v=1.4, u=7.8
             float bottom = 1.4f - grow;
-            float halfTop = 7.8f;
+            float tipU = 7.8f;
             // The tail runs from the tip up to the circle's centre height; outside that band, the
             // circle test above was the only way in.
             if (v < bottom || v > cv) { return false; }
@@ -182,7 +178,7 @@ namespace LorbeRa.SoulPockets
             // The tail's half-width rises from 0 at the tip to the full radius at the centre
             // height, following f to the power 0.75: at f 0.5 it is about 0.59 of the radius.
             float half = r * Mathf.Pow(f, 0.75f);
-            float cen = Mathf.Lerp(halfTop, cu, f);
+            float cen = Mathf.Lerp(tipU, cu, f);
             return Mathf.Abs(u - cen) <= half;
         }
     }
