@@ -28,8 +28,8 @@ namespace LorbeRa.SoulPockets
         internal static PocketNote Create(InventoryUI ui)
         {
             ItemDescription prefab = Traverse.Create(ui).Field("itemDescriptionPrefab").GetValue<ItemDescription>();
-            Canvas canvas = PerfectRandom.Sulfur.Core.StaticInstance<UIManager>.Instance != null
-                ? PerfectRandom.Sulfur.Core.StaticInstance<UIManager>.Instance.Canvas : null;
+            Canvas canvas = StaticInstance<UIManager>.Instance != null
+                ? StaticInstance<UIManager>.Instance.Canvas : null;
             // Throwing leaves the caller to decide what happens without a note.
             if (prefab == null || canvas == null) { throw new Exception("tooltip prefab or canvas not found"); }
 
@@ -69,7 +69,7 @@ namespace LorbeRa.SoulPockets
                 d.Method("ClearDescription").GetValue();
                 // ClearDescription leaves the header and the box's width alone; SetScale with the game's
                 // own inventory text size resets both.
-                float scale = PerfectRandom.Sulfur.Core.StaticInstance<PerfectRandom.Sulfur.Core.AsyncAssetLoading>.Instance
+                float scale = StaticInstance<AsyncAssetLoading>.Instance
                     .GetSetting("A11y_TextSizeInventory").currentValue;
                 d.Method("SetScale", new[] { typeof(float) }).GetValue(scale);
 
